@@ -86,6 +86,14 @@ namespace ZalleNo.AgentWindowsService
         /// </summary>
         private bool shouldUpdate = false;
 
+        /// <summary>
+        /// Set while CurrentAssemblyResolve loads by full name on this thread. That load raises
+        /// AssemblyResolve again for the same name, and the nested call returns null instead of
+        /// recursing until the stack overflows.
+        /// </summary>
+        [ThreadStatic]
+        private static bool resolving;
+
         private AgentService.AgentWindowsService service;
 
         private AppDomain domain;
@@ -106,6 +114,8 @@ namespace ZalleNo.AgentWindowsService
         public void Load()
         {
             string targetDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            // Load runs again on every update, so the handler is taken off before it is added.
+            AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentAssemblyResolve);
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentAssemblyResolve);
 
             // Create an application domain for the wrapper and the core so that we can reload and domainept 
@@ -148,10 +158,16 @@ namespace ZalleNo.AgentWindowsService
 
         private Assembly CurrentAssemblyResolve(object sender, ResolveEventArgs args)
         {
+            if (resolving)
+            {
+                return null;
+            }
+
             Assembly assembly;
             // First try to load it using the full name. Even if it fails, it still logs the probe and still fails. So nothing lost.
             try
             {
+                resolving = true;
                 assembly = Assembly.Load(args.Name);
                 if (assembly != null)
                 {
@@ -162,6 +178,10 @@ namespace ZalleNo.AgentWindowsService
             {
                 // Do not throw the exception, log it and eat it. The code below will handle resolving the exception.
                 Log.WriteError("Exception resolving assembly: {0}", ex.ToString());
+            }
+            finally
+            {
+                resolving = false;
             }
 
             // Fallback: "ZalleNo.AgentCore, Version=..." becomes
@@ -220,8 +240,20 @@ namespace ZalleNo.AgentWindowsService
                 // The new version is expected beside the current one with an ".update" suffix.
                 string newCoreFile = Path.Combine(targetDir, "ZalleNo.AgentCore.dll.update");
 
-                File.Delete(currentCoreFile);
-                File.Move(newCoreFile, currentCoreFile);
+                // Replace leaves the current core in place when the update is gone or cannot be
+                // moved, and that core is loaded and started again below.
+                try
+                {
+                    File.Replace(newCoreFile, currentCoreFile, null);
+                }
+                catch (Exception ex)
+                {
+                    Log.WriteError("Error replacing the agent core: {0}", ex.ToString());
+                    if (ExceptionHandler.IsFatal(ex))
+                    {
+                        throw;
+                    }
+                }
 
                 // Reload the new core and dependendies
                 this.Load();

@@ -40,20 +40,35 @@ namespace ZalleNo.AgentWindowsService
             // caller's working directory.
             Environment.CurrentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
+            AgentCoreLoader core = new AgentCoreLoader();
+            // As in ProjectInstaller, the core writes the account into targetDir, and any message
+            // from it means failure.
+            string installerMessage = core.LoadAndInstall(targetDir, username, password);
+            if (!string.IsNullOrEmpty(installerMessage))
+            {
+                throw new InstallException(installerMessage);
+            }
+
             // set failure recovery options in SCM
             ServiceConfig.SetRestartOnFailure(ServiceName);
 
             // This assumes a service is already registered under ServiceName. Otherwise
             // ServiceController throws when Status is read.
-            ServiceController service = new ServiceController(ServiceName);
-            if (service.Status != ServiceControllerStatus.Running)
+            using (ServiceController service = new ServiceController(ServiceName))
             {
-                service.Start();
+                if (service.Status != ServiceControllerStatus.Running)
+                {
+                    service.Start();
+                }
             }
         }
 
         public void Uninstall()
         {
+            // The service is stopped first, as the installer framework does before Uninstall,
+            // because a running service keeps its files in use.
+            OnBeforeUninstall(null);
+
             AgentCoreLoader core = new AgentCoreLoader();
             // The core library does the removal itself. A false result becomes an InstallException
             // so the caller sees the failure.
@@ -75,10 +90,12 @@ namespace ZalleNo.AgentWindowsService
             // overflow are rethrown.
             try
             {
-                ServiceController service = new ServiceController(ServiceName);
-                if (service.Status == ServiceControllerStatus.Running)
+                using (ServiceController service = new ServiceController(ServiceName))
                 {
-                    service.Stop();
+                    if (service.Status == ServiceControllerStatus.Running)
+                    {
+                        service.Stop();
+                    }
                 }
             }
             catch (Exception ex)
@@ -118,12 +135,15 @@ namespace ZalleNo.AgentWindowsService
                 procStartInfo.UseShellExecute = false;
                 procStartInfo.CreateNoWindow = true;
 
-                Process proc = new Process();
-                proc.StartInfo = procStartInfo;
-                proc.Start();
-                // Reading to the end blocks until the child closes its output, which keeps the
-                // call synchronous.
-                string result = proc.StandardOutput.ReadToEnd();
+                using (Process proc = new Process())
+                {
+                    proc.StartInfo = procStartInfo;
+                    proc.Start();
+                    // Reading to the end blocks until the child closes its output, and the wait
+                    // until it has exited, which keeps the call synchronous.
+                    string result = proc.StandardOutput.ReadToEnd();
+                    proc.WaitForExit();
+                }
             }
             catch (Exception)
             {

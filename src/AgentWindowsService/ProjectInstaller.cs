@@ -65,10 +65,12 @@ namespace ZalleNo.AgentWindowsService
             // set failure recovery options in SCM
             ServiceConfig.SetRestartOnFailure(ServiceName);
 
-            ServiceController service = new ServiceController(ServiceName);
-            if (service.Status != ServiceControllerStatus.Running)
+            using (ServiceController service = new ServiceController(ServiceName))
             {
-                service.Start();
+                if (service.Status != ServiceControllerStatus.Running)
+                {
+                    service.Start();
+                }
             }
         }
 
@@ -99,10 +101,12 @@ namespace ZalleNo.AgentWindowsService
         {
             try
             {
-                ServiceController service = new ServiceController(ServiceName);
-                if (service.Status == ServiceControllerStatus.Running)
+                using (ServiceController service = new ServiceController(ServiceName))
                 {
-                    service.Stop();
+                    if (service.Status == ServiceControllerStatus.Running)
+                    {
+                        service.Stop();
+                    }
                 }
             }
             catch (Exception ex)
@@ -141,10 +145,13 @@ namespace ZalleNo.AgentWindowsService
                 procStartInfo.UseShellExecute = false;
                 procStartInfo.CreateNoWindow = true;
 
-                Process proc = new Process();
-                proc.StartInfo = procStartInfo;
-                proc.Start();
-                string result = proc.StandardOutput.ReadToEnd();
+                using (Process proc = new Process())
+                {
+                    proc.StartInfo = procStartInfo;
+                    proc.Start();
+                    string result = proc.StandardOutput.ReadToEnd();
+                    proc.WaitForExit();
+                }
             }
             catch (Exception)
             {

@@ -30,6 +30,12 @@ namespace ZalleNo.Common
         private static DateTime lastTruncation;
 
         /// <summary>
+        /// Held while the file is rotated, so that two writers do not both swap the listener and
+        /// the second does not move the fresh file over the one just set aside.
+        /// </summary>
+        private static readonly object SyncRoot = new object();
+
+        /// <summary>
         /// Runs once, on first use of Log, so logging works before any explicit Initialize call.
         /// </summary>
         static Log()
@@ -80,8 +86,15 @@ namespace ZalleNo.Common
                 Log.autoFlush = autoFlush;
                 Log.isDebug = isDebug;
 
-                // The trace source is named after the assembly that called Initialize.
-                Source = new TraceSource(Assembly.GetCallingAssembly().GetName().Name);
+                // A listener from an earlier Initialize would keep its file open.
+                if (TraceListener != null)
+                {
+                    TraceListener.Dispose();
+                }
+
+                // The trace source is named after the assembly that called Initialize. Without a
+                // switch for it in the configuration it writes information, warnings and errors.
+                Source = new TraceSource(Assembly.GetCallingAssembly().GetName().Name, SourceLevels.Information);
                 TraceListener = new TextWriterTraceListener(logFilename);
                 Source.Listeners.Add(TraceListener);
 
@@ -182,51 +195,54 @@ namespace ZalleNo.Common
         {
             // Rotate the log file with a denominator of date if it is a Transmitter log and the last truncated
             // date is not the same as current date.
-            try
+            lock (SyncRoot)
             {
-                // Days are compared by UTC date. Example: last rotation at 23:50 UTC and a write
-                // at 00:10 give Days = 1, and ZalleNo.log becomes ZalleNo.<yyyyMMdd>.hpl stamped
-                // with the earlier day.
-                if (RotateDaily && (DateTime.UtcNow.Date - lastTruncation.Date).Days > 0)
+                try
                 {
-                    // Used to clear the current file lock on the trace listener
-                    Source.Listeners.Remove(TraceListener);
-                    TraceListener.Flush();
-                    TraceListener.Dispose();
-                    string logFilenameSuffix = lastTruncation.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
-                    string oldLogFile = Path.ChangeExtension(logFilename, logFilenameSuffix + ".hpl");
-                    MoveLogFileIfPossible(oldLogFile);
+                    // Days are compared by UTC date. Example: last rotation at 23:50 UTC and a write
+                    // at 00:10 give Days = 1, and ZalleNo.log becomes ZalleNo.<yyyyMMdd>.hpl stamped
+                    // with the earlier day.
+                    if (RotateDaily && (DateTime.UtcNow.Date - lastTruncation.Date).Days > 0)
+                    {
+                        // Used to clear the current file lock on the trace listener
+                        Source.Listeners.Remove(TraceListener);
+                        TraceListener.Flush();
+                        TraceListener.Dispose();
+                        string logFilenameSuffix = lastTruncation.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+                        string oldLogFile = Path.ChangeExtension(logFilename, logFilenameSuffix + ".hpl");
+                        MoveLogFileIfPossible(oldLogFile);
 
-                    // Recreate it
-                    TraceListener = new TextWriterTraceListener(logFilename);
-                    Source.Listeners.Add(TraceListener);
+                        // Recreate it
+                        TraceListener = new TextWriterTraceListener(logFilename);
+                        Source.Listeners.Add(TraceListener);
 
-                    lastTruncation = DateTime.UtcNow;
+                        lastTruncation = DateTime.UtcNow;
+                    }
+                    else if ((DateTime.UtcNow - lastTruncation).TotalDays > NumberDaysToKeep)
+                    {
+                        // Used to clear the current file lock on the trace listener
+                        Source.Listeners.Remove(TraceListener);
+                        TraceListener.Flush();
+                        TraceListener.Dispose();
+                        string oldLogFile = Path.ChangeExtension(logFilename, ".old.log");
+                        MoveLogFileIfPossible(oldLogFile);
+
+                        // Recreate it
+                        TraceListener = new TextWriterTraceListener(logFilename);
+                        Source.Listeners.Add(TraceListener);
+
+                        lastTruncation = DateTime.UtcNow;
+                    }
                 }
-                else if ((DateTime.UtcNow - lastTruncation).TotalDays > NumberDaysToKeep)
+                catch (Exception ex)
                 {
-                    // Used to clear the current file lock on the trace listener
-                    Source.Listeners.Remove(TraceListener);
-                    TraceListener.Flush();
-                    TraceListener.Dispose();
-                    string oldLogFile = Path.ChangeExtension(logFilename, ".old.log");
-                    MoveLogFileIfPossible(oldLogFile);
-
-                    // Recreate it
-                    TraceListener = new TextWriterTraceListener(logFilename);
-                    Source.Listeners.Add(TraceListener);
-
-                    lastTruncation = DateTime.UtcNow;
+                    if (ExceptionHandler.IsFatal(ex))
+                    {
+                        throw;
+                    }
+                    // Reinitialize the log file to continue writing
+                    Initialize(logFilename, autoFlush, isDebug);
                 }
-            }
-            catch (Exception ex)
-            {
-                if (ExceptionHandler.IsFatal(ex))
-                {
-                    throw;
-                }
-                // Reinitialize the log file to continue writing
-                Initialize(logFilename, autoFlush, isDebug);
             }
         }
 

@@ -101,6 +101,26 @@ namespace ZalleNo.Tests
         }
 
         [Fact]
+        public void UpdateThatIsGoneLeavesTheCurrentCoreRunning()
+        {
+            string lockFile = this.StartService();
+            string update = Path.Combine(this.output, "ZalleNo.AgentCore.dll.update");
+            File.Copy(Path.Combine(this.output, "ZalleNo.AgentCore.dll"), update);
+            // The core stops on the update signal; the update is then taken away before the
+            // service's timer comes to swap it in.
+            Assert.True(WaitFor(() => File.Exists(Path.Combine(this.LogFolder, "ZalleNo.log"))));
+            File.Delete(update);
+
+            Assert.True(WaitFor(() => this.ReadLog().Contains("Error"), 75));
+            Assert.True(File.Exists(Path.Combine(this.output, "ZalleNo.AgentCore.dll")));
+            Thread.Sleep(2000);
+            this.StopService(lockFile);
+
+            string[] started = this.ReadLog().Split('\n').Where(line => line.Contains("The ZalleNo Agent service started successfully.")).ToArray();
+            Assert.Equal(2, started.Length);
+        }
+
+        [Fact]
         public void CleanupDeletesOnlyTheWorkingSettings()
         {
             string defaultSettings = Path.Combine(this.output, "ZalleNoSettings.config");
@@ -114,11 +134,16 @@ namespace ZalleNo.Tests
             Assert.True(File.Exists(defaultSettings));
         }
 
+        /// <summary>
+        /// Install has the core write the account beside the executable before it reaches the
+        /// Windows service manager, which is not here, so only that part is checked.
+        /// </summary>
         [Fact]
-        public void UninstallRemovesTheSettingsBesideTheExecutable()
+        public void SelfInstallWritesTheAccountAndUninstallRemovesIt()
         {
             string settings = Path.Combine(this.output, "ZalleNoSettings.config");
-            File.WriteAllText(settings, "<appSettings />");
+            this.Run("mono", "\"" + this.Exe + "\" /install");
+            Assert.Contains("ZalleNoUsername", File.ReadAllText(settings));
 
             Assert.Equal(0, this.Run("mono", "\"" + this.Exe + "\" /uninstall"));
             Assert.False(File.Exists(settings));
