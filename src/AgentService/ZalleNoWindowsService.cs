@@ -40,14 +40,14 @@ namespace ZalleNo.AgentService
                 AgentWindowsServiceSelfInstall installer = new AgentWindowsServiceSelfInstall(targetDir, string.Empty, string.Empty);
 
                 // window services specific command line options
-                if (ComandLineArguments.IsUnInstall(args))
+                if (CommandLineArguments.IsUnInstall(args))
                 {
                     // Install and uninstall return before any domain is created or the service is
                     // started.
                     installer.Uninstall();
                     return;
                 }
-                else if (ComandLineArguments.IsInstall(args))
+                else if (CommandLineArguments.IsInstall(args))
                 {
                     installer.Install();
                     return;
@@ -70,7 +70,7 @@ namespace ZalleNo.AgentService
                 string currentSettingsFilePath = Path.Combine(agentLogDirectory, "ZalleNoSettings.config");
                 // Cleanup deletes only the working copy of the settings and exits. The default
                 // file beside the executable stays.
-                if (ComandLineArguments.IsCleanup(args))
+                if (CommandLineArguments.IsCleanup(args))
                 {
                     System.IO.File.Delete(currentSettingsFilePath);
                     return;

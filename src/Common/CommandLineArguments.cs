@@ -1,6 +1,6 @@
 namespace ZalleNo.Common
 {
-    internal static class ComandLineArguments
+    internal static class CommandLineArguments
     {
         /// <summary>
         /// Switches must match an argument exactly, including the leading slash and lower case;
@@ -10,7 +10,7 @@ namespace ZalleNo.Common
         private const string ArgInstall = "/install";
         private const string ArgTest = "/test";
         private const string ArgSignUp = "/signup";
-        private const string ArgClenaup = "/cleanup";
+        private const string ArgCleanup = "/cleanup";
 
         public static bool IsSignUp(string[] args)
         {
@@ -24,7 +24,7 @@ namespace ZalleNo.Common
 
         public static bool IsCleanup(string[] args)
         {
-            return HasString(args, ArgClenaup);
+            return HasString(args, ArgCleanup);
         }
 
         /// <summary>
