@@ -86,7 +86,7 @@ namespace ZalleNo.AgentService
                 if (args.Length == 1 && args[0].Equals("/test", StringComparison.OrdinalIgnoreCase))
                 {
                     service.StartService(args);
-                    Thread.Sleep(-1); // sleep forever
+                    Thread.Sleep(Timeout.Infinite); // sleep forever
                 }
                 else
                 {

@@ -141,7 +141,7 @@ namespace ZalleNo.AgentWindowsService
                     proc.Start();
                     // Reading to the end blocks until the child closes its output, and the wait
                     // until it has exited, which keeps the call synchronous.
-                    string result = proc.StandardOutput.ReadToEnd();
+                    proc.StandardOutput.ReadToEnd();
                     proc.WaitForExit();
                 }
             }

@@ -149,7 +149,7 @@ namespace ZalleNo.AgentWindowsService
                 {
                     proc.StartInfo = procStartInfo;
                     proc.Start();
-                    string result = proc.StandardOutput.ReadToEnd();
+                    proc.StandardOutput.ReadToEnd();
                     proc.WaitForExit();
                 }
             }
