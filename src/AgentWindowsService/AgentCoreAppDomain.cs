@@ -15,7 +15,7 @@ namespace ZalleNo.AgentWindowsService
     public class AgentCoreLoader : MarshalByRefObject
     {
         // The update parameter is an event that is raised when the agent has been updated. It returns control back to the 
-        // AgenWindowsService to update the ZalleNo.AgentCore.dll file.
+        // AgentWindowsService to update the ZalleNo.AgentCore.dll file.
         public bool LoadAndRun(EventHandler updated)
         {
             // Each call resolves the type again and creates a new AgentMain instance. No state is
@@ -118,7 +118,7 @@ namespace ZalleNo.AgentWindowsService
             AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentAssemblyResolve);
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentAssemblyResolve);
 
-            // Create an application domain for the wrapper and the core so that we can reload and domainept 
+            // Create an application domain for the wrapper and the core so that we can unload and reload
             // them when the core is updated
             this.domain = AppDomain.CreateDomain("AgentCoreAppDomain",
                 AppDomain.CurrentDomain.Evidence,
@@ -136,7 +136,7 @@ namespace ZalleNo.AgentWindowsService
         }
 
         // The update parameter is an event that is raised when the agent has been updated. It returns control back to the 
-        // AgenWindowsService to update the ZalleNo.AgentCore.dll file.
+        // AgentWindowsService to update the ZalleNo.AgentCore.dll file.
         public bool LoadAndRun()
         {
             return this.AgentCore.LoadAndRun(new EventHandler(Updated));
@@ -255,7 +255,7 @@ namespace ZalleNo.AgentWindowsService
                     }
                 }
 
-                // Reload the new core and dependendies
+                // Reload the new core and dependencies
                 this.Load();
 
                 // Start the agent core inside the new appdomain

@@ -158,7 +158,7 @@ namespace ZalleNo.AgentWindowsService
             }
             finally
             {
-                // Cleanup 2/ close service handle 
+                // Cleanup: free the buffers and close the handles
                 if (failureActionsPtr != IntPtr.Zero)
                 {
                     Marshal.FreeHGlobal(failureActionsPtr);

@@ -10,7 +10,7 @@ namespace ZalleNo.Tests
 {
     /// <summary>
     /// Runs the built agent as its users do, from a copy of the output folder, with its own working
-    /// folder and a file event log, so that each job's results can be read back.
+    /// folder and a file event log, so that each command's results can be read back.
     /// </summary>
     public class AgentTests : IDisposable
     {
